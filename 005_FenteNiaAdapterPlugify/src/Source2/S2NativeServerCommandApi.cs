@@ -1,0 +1,19 @@
+using Plugify;
+
+namespace FenteNia.Adapter.Plugify.Source2;
+
+/// <summary>
+/// Production <see cref="IS2ServerCommandApi"/> over <see cref="S2SdkImports.ServerCommand"/>.
+/// </summary>
+internal sealed partial class S2NativeServerCommandApi : IS2ServerCommandApi
+{
+    /// <summary>
+    /// The same imports instance the runtime hands to every native wrapper.
+    /// </summary>
+    private readonly S2SdkImports _imports;
+
+    public S2NativeServerCommandApi(S2SdkImports imports)
+    {
+        _imports = imports;
+    }
+}
