@@ -183,7 +183,7 @@ internal sealed class RegistrationService
                 // The token is not recorded here, so the same token can be sent again after the
                 // address in fentenia.jsonc is corrected.
                 case BackendOutcome.Invalid:
-                    _log.Error($"Registration request is invalid ({result.Describe()}): check public_ip and port in fentenia.jsonc and restart FenteNia");
+                    _log.Error($"Registration request is invalid ({result.Describe()}): check address in fentenia.jsonc and restart FenteNia");
                     return;
 
                 case BackendOutcome.Unreachable:

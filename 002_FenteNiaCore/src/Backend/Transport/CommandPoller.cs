@@ -514,7 +514,7 @@ internal sealed class CommandPoller
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            return BackendResult<T>.Failure(BackendOutcome.ConnectionLost, detail: ex.GetType().Name + ": " + ex.Message);
+            return BackendResult<T>.Failure(BackendOutcome.ConnectionLost, statusCode: null, error: ex.GetType().Name + ": " + ex.Message);
         }
     }
 
