@@ -170,6 +170,49 @@ internal sealed partial class S2NativeCommandApi : IS2CommandApi
         _imports = imports;
     }
 
+    public unsafe bool AddConsoleCommand(string name, string description, long flags, S2ConCommandCallback callback)
+    {
+        var add = (delegate* unmanaged[Cdecl]<global::Plugify.String192*, global::Plugify.String192*, long, nint, byte, global::Plugify.Bool8>)
+            Require(_imports.AddConsoleCommand, nameof(S2SdkImports.AddConsoleCommand));
+        var pointer = Marshal.GetFunctionPointerForDelegate(callback);
+        var nativeName = global::Plugify.NativeMethods.ConstructString(name);
+        var nativeDescription = global::Plugify.NativeMethods.ConstructString(description);
+        bool added;
+        try
+        {
+            added = add(&nativeName, &nativeDescription, flags, pointer, HookPre);
+        }
+        finally
+        {
+            global::Plugify.NativeMethods.DestroyString(&nativeName);
+            global::Plugify.NativeMethods.DestroyString(&nativeDescription);
+        }
+        if (added)
+        {
+            _pointers[callback] = pointer;
+        }
+        return added;
+    }
+
+    public unsafe bool RemoveCommand(string name, S2ConCommandCallback callback)
+    {
+        var remove = (delegate* unmanaged[Cdecl]<global::Plugify.String192*, nint, global::Plugify.Bool8>)
+            Require(_imports.RemoveCommand, nameof(S2SdkImports.RemoveCommand));
+        if (!_pointers.Remove(callback, out var pointer))
+        {
+            return false;
+        }
+        var nativeName = global::Plugify.NativeMethods.ConstructString(name);
+        try
+        {
+            return remove(&nativeName, pointer);
+        }
+        finally
+        {
+            global::Plugify.NativeMethods.DestroyString(&nativeName);
+        }
+    }
+
     /// <summary>
     /// Zero means the import was left unbound, and the call throws instead of going through a null
     /// address.

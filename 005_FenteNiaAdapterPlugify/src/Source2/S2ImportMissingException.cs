@@ -9,4 +9,10 @@ internal sealed partial class S2ImportMissingException : Exception
     /// Field name of the S2SdkImports entry the failing call needed.
     /// </summary>
     public string Import { get; }
+
+    public S2ImportMissingException(string import)
+        : base($"S2SDK import {import} is not bound")
+    {
+        Import = import;
+    }
 }

@@ -35,6 +35,42 @@ internal sealed partial class S2NativeServerApi : IS2ServerApi
 
     public int PlayerSlotToEntHandle(int playerSlot) => CallSlotInt(_imports.PlayerSlotToEntHandle, nameof(PlayerSlotToEntHandle), playerSlot);
 
+    public unsafe string? GetConVarValue(string name)
+    {
+        var find = (delegate* unmanaged[Cdecl]<global::Plugify.String192*, ulong>)Require(_imports.FindConVar, nameof(S2SdkImports.FindConVar));
+        var read = (delegate* unmanaged[Cdecl]<ulong, global::Plugify.String192>)Require(_imports.GetConVarValue, nameof(GetConVarValue));
+        var nativeName = global::Plugify.NativeMethods.ConstructString(name);
+        ulong handle;
+        try
+        {
+            handle = find(&nativeName);
+        }
+        finally
+        {
+            global::Plugify.NativeMethods.DestroyString(&nativeName);
+        }
+        // Handle 0: no such convar.
+        return handle == 0 ? null : TakeString(read(handle));
+    }
+
+    public unsafe string? GetCurrentMap()
+        => TakeString(((delegate* unmanaged[Cdecl]<global::Plugify.String192>)Require(_imports.GetCurrentMap, nameof(GetCurrentMap)))());
+
+    public unsafe int GetMaxClients()
+        => ((delegate* unmanaged[Cdecl]<int>)Require(_imports.GetMaxClients, nameof(GetMaxClients)))();
+
+    public unsafe string? GetClientName(int playerSlot)
+        => TakeString(((delegate* unmanaged[Cdecl]<int, global::Plugify.String192>)Require(_imports.GetClientName, nameof(GetClientName)))(playerSlot));
+
+    public unsafe float GetClientTime(int playerSlot)
+        => ((delegate* unmanaged[Cdecl]<int, float>)Require(_imports.GetClientTime, nameof(GetClientTime)))(playerSlot);
+
+    private static unsafe bool CallSlot(nint address, string name, int playerSlot)
+        => ((delegate* unmanaged[Cdecl]<int, global::Plugify.Bool8>)Require(address, name))(playerSlot);
+
+    private static unsafe int CallSlotInt(nint address, string name, int playerSlot)
+        => ((delegate* unmanaged[Cdecl]<int, int>)Require(address, name))(playerSlot);
+
     /// <summary>Copy a Plugify <c>String192</c> out and release it.</summary>
     private static unsafe string TakeString(global::Plugify.String192 value)
     {

@@ -16,4 +16,21 @@ internal sealed partial class S2NativeServerCommandApi : IS2ServerCommandApi
     {
         _imports = imports;
     }
+
+    public unsafe void ServerCommand(string command)
+    {
+        if (_imports.ServerCommand == nint.Zero)
+        {
+            throw new S2ImportMissingException(nameof(S2SdkImports.ServerCommand));
+        }
+        var line = NativeMethods.ConstructString(command);
+        try
+        {
+            ((delegate* unmanaged[Cdecl]<String192*, void>)_imports.ServerCommand)(&line);
+        }
+        finally
+        {
+            NativeMethods.DestroyString(&line);
+        }
+    }
 }

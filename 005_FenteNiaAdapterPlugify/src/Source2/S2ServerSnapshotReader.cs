@@ -106,14 +106,14 @@ internal sealed class S2ServerSnapshotReader : IGameStateReader
     }
 
     /// <summary>
-    /// 1, 2 and 3 map to teams. 0 and any other number map to Unknown.
+    /// 1, 2 and 3 map to teams. 0 and any other number map to None.
     /// </summary>
     private static GameTeam ToTeam(int team) => team switch
     {
-        1 => GameTeam.Spectators,
-        2 => GameTeam.T,
-        3 => GameTeam.Ct,
-        _ => GameTeam.Unknown,
+        1 => GameTeam.Spectator,
+        2 => GameTeam.Terrorist,
+        3 => GameTeam.CounterTerrorist,
+        _ => GameTeam.None,
     };
 
     /// <summary>Non-finite, negative or out-of-range times are unknown; so is zero for a bot.</summary>
