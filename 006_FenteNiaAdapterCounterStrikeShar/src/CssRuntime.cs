@@ -21,6 +21,24 @@ public sealed class CssRuntime : IFenteNiaRuntime
     private readonly global::CounterStrikeSharp.API.Core.Listeners.OnClientDisconnect? _onDisconnect;
     private int _disposed;
 
+    public CssRuntime(global::CounterStrikeSharp.API.Core.BasePlugin plugin)
+        : this(
+            CssRuntimePaths.FromModuleDirectory(plugin.ModuleDirectory),
+            new CssNativeServerApi(),
+            new CssNativeCommandApi(plugin),
+            new CssConnectionTimes(),
+            CssApiVersion(),
+            serverCommands: new CssNativeServerCommandApi())
+    {
+        _plugin = plugin;
+        _onTick = FrameSource.Tick;
+        _onPutInServer = OnPutInServer;
+        _onDisconnect = ConnectionTimes.Left;
+        plugin.RegisterListener(_onTick);
+        plugin.RegisterListener(_onPutInServer);
+        plugin.RegisterListener(_onDisconnect);
+    }
+
     // internal: ICssServerApi/ICssCommandApi — внутренние seam-типы адаптера.
     internal CssRuntime(
         RuntimePaths paths,

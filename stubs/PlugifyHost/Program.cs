@@ -2,7 +2,7 @@
 // function-pointer table as a loader does, answers the engine natives from an in-memory server read
 // from a JSON file, sets the plug-in's folders, calls OnPluginStart, OnPluginUpdate every frame,
 // feeds server-console lines from stdin to the registered commands and calls OnPluginEnd on `quit`
-// or end of input. Usage: PlugifyHost <server.json> [root folder]
+// or end of input. Usage: PlugifyHost <server.json> [root folder] (example: stubs/server.json)
 using System.Collections.Concurrent;
 using System.Reflection;
 using System.Runtime.CompilerServices;

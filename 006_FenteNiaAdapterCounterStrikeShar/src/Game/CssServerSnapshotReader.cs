@@ -116,9 +116,9 @@ internal sealed class CssServerSnapshotReader : IGameStateReader
             Team: Read<GameTeam?>(() => ToTeam(client.Team)),
             Kills: Read<int?>(() => client.Kills),
             Deaths: Read<int?>(() => client.Deaths),
-            ConnectedFor: isBot ? null : _connectionTimes.Get(slot, userId),
+            ConnectedTime: isBot ? null : _connectionTimes.Get(slot, userId),
             IsBot: isBot,
-            UserId: userId);
+            ClientHandle: userId);
     }
 
     /// <summary>
