@@ -59,7 +59,7 @@ internal static unsafe class Natives
 {
     public static ServerFile Server = null!;
     private static readonly long Started = Environment.TickCount64;
-    private static readonly ConcurrentDictionary<string, nint> Commands = new(StringComparer.OrdinalIgnoreCase);
+    internal static readonly ConcurrentDictionary<string, nint> Commands = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>Fills the plug-in's s2sdk fields with this host's natives, as Plugify's loader does.</summary>
     public static void Bind()
