@@ -75,7 +75,7 @@ public sealed class PlugifyTests
         Assert.Equal(new GameServerSnapshot("Host", "de_nuke", 5, 3, 1, 27015), status.Server);
         Assert.Equal([GameTeam.Spectator, GameTeam.Terrorist, GameTeam.None], status.Players!.Select(player => player.Team));
         Assert.Equal([null, 2001, 2002], status.Players!.Select(player => player.ClientHandle));
-        Assert.Null(status.Players![2].ConnectedTime);
+        Assert.Equal((null, TimeSpan.Zero), (status.Players![1].ConnectedTime, status.Players![2].ConnectedTime));
         Assert.Equal(TimeSpan.FromSeconds(12.5), status.Players![0].ConnectedTime);
         Assert.Equal((null, null, null), (failing.Server.Players, failing.Server.Bots, failing.Players));
         Assert.Equal("Host", failing.Server.Hostname);
