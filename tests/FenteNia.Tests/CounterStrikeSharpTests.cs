@@ -26,17 +26,17 @@ public sealed class CounterStrikeSharpTests
         plugin.Load(false);
         var commands = InMemoryServer.CommandNames.Order().ToList();
         var listeners = InMemoryServer.ListenerCount;
-        var log = Path.Combine(dir.Path, "logs", $"fentenia-{DateTime.Now:yyyy-MM-dd}.log");
+        var logs = Path.Combine(dir.Path, "logs");
         await Wait.For(() =>
         {
             InMemoryServer.Fire<Listeners.OnTick>(tick => tick());
-            return File.Exists(log) && Read(log).Contains("hostname=CSS server");
+            return DayLog.Read(logs).Contains("hostname=CSS server");
         }, "the registration's snapshot read");
         plugin.Unload(false);
 
         Assert.Equal(["fentenia_received", "fentenia_reg"], commands);
         Assert.Equal(3, listeners);
-        Assert.Contains("port=27016", Read(log));
+        Assert.Contains("port=27016", DayLog.Read(logs));
         Assert.Equal(0, InMemoryServer.ListenerCount);
         Assert.Empty(InMemoryServer.CommandNames);
     }
@@ -93,19 +93,6 @@ public sealed class CounterStrikeSharpTests
             "/srv/cs2/addons/counterstrikesharp/data", "/srv/cs2/addons/counterstrikesharp/logs"), paths);
         Assert.Throws<InvalidOperationException>(() => CssRuntimePaths.FromModuleDirectory("/srv/cs2/addons/FenteNia"));
         Assert.Throws<InvalidOperationException>(() => CssRuntimePaths.FromModuleDirectory(" "));
-    }
-
-    private static string Read(string file)
-    {
-        using var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
-        return reader.ReadToEnd();
-    }
-
-    private sealed class CollectingLog : IRuntimeLogSink
-    {
-        public string Text { get; private set; } = string.Empty;
-
-        public void Write(RuntimeLogLevel level, string message) => Text += message + "\n";
     }
 
     private sealed class FakeCommandApi : ICssCommandApi

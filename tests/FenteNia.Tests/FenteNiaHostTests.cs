@@ -99,6 +99,6 @@ public sealed class FenteNiaHostTests : IDisposable
 
         Assert.Equal([1L], _backend.Acknowledged);
         Assert.Empty(_runtime.Registered);
-        Assert.Contains("FenteNia stopped", File.ReadAllText(Directory.GetFiles(_runtime.Paths.Logs).Single()));
+        Assert.Contains("FenteNia stopped", DayLog.Read(_runtime.Paths.Logs));
     }
 }

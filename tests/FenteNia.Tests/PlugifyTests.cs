@@ -23,12 +23,12 @@ public sealed class PlugifyTests
         await Wait.For(() =>
         {
             plugin.OnPluginUpdate(0.01f);
-            return Log(plugin).Contains("hostname=Stand-in server");
+            return DayLog.Read(plugin.LogsDir).Contains("hostname=Stand-in server");
         }, "the registration's snapshot read");
         plugin.OnPluginEnd();
 
         Assert.Equal(["fentenia_received", "fentenia_reg"], commands);
-        Assert.Contains("port=27015", Log(plugin));
+        Assert.Contains("port=27015", DayLog.Read(plugin.LogsDir));
         Assert.Empty(Natives.Commands);
     }
 
@@ -85,7 +85,7 @@ public sealed class PlugifyTests
     public void The_command_registry_refuses_duplicates_and_taken_names_and_keeps_a_newer_registration()
     {
         var api = new FakeCommandApi();
-        var log = new Lines();
+        var log = new CollectingLog();
         var registry = new S2ConsoleCommandRegistry(api, log);
         var calls = new List<ConsoleCommandCall>();
 
@@ -107,22 +107,6 @@ public sealed class PlugifyTests
         Assert.Contains("boom", log.Text);
         Assert.Equal(["fentenia_x"], registry.Registered);
         Assert.Equal(1, api.Removed);
-    }
-
-    private static string Log(FenteNia.Plugify.FenteNiaPlugin plugin)
-    {
-        var file = Directory.Exists(plugin.LogsDir) ? Directory.GetFiles(plugin.LogsDir).SingleOrDefault() : null;
-        if (file is null)
-            return string.Empty;
-        using var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
-        return reader.ReadToEnd();
-    }
-
-    private sealed class Lines : IRuntimeLogSink
-    {
-        public string Text { get; private set; } = string.Empty;
-
-        public void Write(RuntimeLogLevel level, string message) => Text += message + "\n";
     }
 
     private sealed class FakeCommandApi : IS2CommandApi

@@ -221,6 +221,27 @@ internal sealed class TestRuntime : IFenteNiaRuntime, IRuntimeLogSink, IFrameSou
     }
 }
 
+/// <summary>A runtime log sink that keeps the text.</summary>
+internal sealed class CollectingLog : IRuntimeLogSink
+{
+    public string Text { get; private set; } = string.Empty;
+
+    public void Write(RuntimeLogLevel level, string message) => Text += message + "\n";
+}
+
+internal static class DayLog
+{
+    /// <summary>The day file in <paramref name="logsDirectory"/>, read while it may still be open; empty when there is none.</summary>
+    public static string Read(string logsDirectory)
+    {
+        var file = Directory.Exists(logsDirectory) ? Directory.GetFiles(logsDirectory).SingleOrDefault() : null;
+        if (file is null)
+            return string.Empty;
+        using var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+        return reader.ReadToEnd();
+    }
+}
+
 internal static class Wait
 {
     /// <summary>Polls <paramref name="condition"/> for up to ten seconds.</summary>
