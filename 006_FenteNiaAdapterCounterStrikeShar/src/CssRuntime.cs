@@ -27,8 +27,7 @@ public sealed class CssRuntime : IFenteNiaRuntime
             new CssNativeServerApi(),
             new CssNativeCommandApi(plugin),
             new CssConnectionTimes(),
-            CssApiVersion(),
-            serverCommands: new CssNativeServerCommandApi())
+            CssApiVersion())
     {
         _plugin = plugin;
         _onTick = FrameSource.Tick;
