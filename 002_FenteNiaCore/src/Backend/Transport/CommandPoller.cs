@@ -437,7 +437,7 @@ internal sealed class CommandPoller
         // A rate limit's Retry-After is used only when it is longer than the interval. _failures
         // still grows during rate limiting, so back-off resumes from a higher step afterwards.
         var wait = poll.Outcome == BackendOutcome.RateLimited && poll.RetryAfter is { } limit && limit > _interval
-            ? TimeSpan.FromTicks(Math.Min(limit.Ticks, Heartbeat.MaxRetryAfter.Ticks))
+            ? Heartbeat.CapRetryAfter(limit)
             : Backoff(_failures);
 
         var state = poll.Outcome.ToString();
