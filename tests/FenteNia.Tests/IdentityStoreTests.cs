@@ -10,6 +10,7 @@ public sealed class IdentityStoreTests
     {
         using var dir = new TempDir();
         var store = new IdentityStore(dir.Path);
+        Assert.False(store.Delete());
         var identity = new ServerIdentity(7, "srv-token", new Uri("https://host/api/v1/"), DateTimeOffset.Parse("2026-12-01T10:00:00+03:00"),
             [new ChatBinding(20, "b", "Chat B", "discord"), new ChatBinding(10, "a", "Chat A", "telegram")]);
 

@@ -276,6 +276,12 @@ internal sealed class IdentityStore
         // it existed.
         bool wasPresent = File.Exists(FilePath);
 
+        // Before any Load or Save the subfolder does not exist either: nothing to reset.
+        if (!Directory.Exists(Path.GetDirectoryName(FilePath)))
+        {
+            return false;
+        }
+
         var candidates = new[]
         {
             FilePath,
