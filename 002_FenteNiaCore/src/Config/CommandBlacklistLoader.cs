@@ -22,6 +22,7 @@ public static class CommandBlacklistLoader
         var path = System.IO.Path.Combine(directory, FileName);
         if (!System.IO.File.Exists(path))
         {
+            bool opened = false;
             try
             {
                 // This does nothing if the directory already exists.
@@ -33,14 +34,16 @@ public static class CommandBlacklistLoader
                     System.IO.FileMode.CreateNew,
                     System.IO.FileAccess.Write,
                     System.IO.FileShare.None);
+                opened = true;
                 // Written without a BOM.
                 using var writer = new System.IO.StreamWriter(stream, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
                 writer.Write(DefaultFileContent());
                 writer.Flush();
             }
-            catch (System.IO.IOException) when (System.IO.File.Exists(path))
+            catch (System.IO.IOException) when (!opened && System.IO.File.Exists(path))
             {
-                // Другой запуск создал файл раньше; дальше обычный разбор содержимого по умолчанию.
+                // Другой запуск создал файл раньше; дальше обычный разбор содержимого по умолчанию
+                // (сбой записи в созданный здесь файл — не гонка).
             }
             catch (System.Exception exception) when (exception is System.IO.IOException or System.UnauthorizedAccessException)
             {

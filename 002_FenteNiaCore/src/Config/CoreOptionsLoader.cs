@@ -22,12 +22,14 @@ public static class CoreOptionsLoader
 
         if (!File.Exists(path))
         {
+            bool opened = false;
             try
             {
                 Directory.CreateDirectory(configDirectory);
 
                 // CreateNew атомарен: два одновременных запуска не затрут файл друг друга.
                 using var stream = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None);
+                opened = true;
                 using var writer = new StreamWriter(stream, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
                 writer.Write(DefaultFileContent());
 
@@ -35,9 +37,10 @@ public static class CoreOptionsLoader
                 // values in DefaultFileContent must stay in step with CoreOptions.Defaults.
                 return new CoreOptionsLoadResult(path, CoreOptionsSource.CreatedDefault, CoreOptions.Defaults, [], [], []);
             }
-            catch (IOException) when (File.Exists(path))
+            catch (IOException) when (!opened && File.Exists(path))
             {
-                // Гонка: файл успели создать параллельно — читаем то, что получилось.
+                // Гонка: файл успели создать параллельно — читаем то, что получилось
+                // (сбой записи в созданный здесь файл — не гонка).
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
