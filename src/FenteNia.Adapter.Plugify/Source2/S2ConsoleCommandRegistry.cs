@@ -152,7 +152,7 @@ internal sealed class S2ConsoleCommandRegistry : IConsoleCommandRegistry
 /// <c>RemoveCommand</c> imports. <see cref="Require"/> turns an unbound import into
 /// <see cref="S2ImportMissingException"/>.
 /// </summary>
-internal sealed partial class S2NativeCommandApi : IS2CommandApi
+internal sealed class S2NativeCommandApi : IS2CommandApi
 {
     private readonly S2SdkImports _imports;
 

@@ -3,7 +3,7 @@ namespace FenteNia.Adapter.Plugify.Source2;
 /// <summary>
 /// Raised when a call needs an <see cref="S2SdkImports"/> entry point that was left unbound.
 /// </summary>
-internal sealed partial class S2ImportMissingException : Exception
+internal sealed class S2ImportMissingException : Exception
 {
     /// <summary>
     /// Field name of the S2SdkImports entry the failing call needed.

@@ -9,7 +9,7 @@ namespace FenteNia.Adapter.Plugify.Source2;
 /// copies the managed string out and releases the native one afterwards.
 /// </para>
 /// </summary>
-internal sealed partial class S2NativeServerApi : IS2ServerApi
+internal sealed class S2NativeServerApi : IS2ServerApi
 {
     private readonly S2SdkImports _imports;
 

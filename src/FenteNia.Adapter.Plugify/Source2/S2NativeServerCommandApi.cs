@@ -5,7 +5,7 @@ namespace FenteNia.Adapter.Plugify.Source2;
 /// <summary>
 /// Production <see cref="IS2ServerCommandApi"/> over <see cref="S2SdkImports.ServerCommand"/>.
 /// </summary>
-internal sealed partial class S2NativeServerCommandApi : IS2ServerCommandApi
+internal sealed class S2NativeServerCommandApi : IS2ServerCommandApi
 {
     /// <summary>
     /// The same imports instance the runtime hands to every native wrapper.
