@@ -1,4 +1,5 @@
 using System.Globalization;
+using FenteNia.Core.Config;
 
 using CssClient = global::CounterStrikeSharp.API.Core.CCSPlayerController;
 
@@ -20,9 +21,9 @@ internal sealed class CssNativeServerApi : ICssServerApi
         // The binary value is tried first. If it is 0 or out of range, the string is parsed with
         // NumberStyles.None, which rejects sign and whitespace: "27015" passes, while "+27015" or
         // " 27015" gives null.
-        if (native is > 0 and <= 65535) return native;
+        if (native is > 0 and <= ServerAddress.MaxPort) return native;
         return int.TryParse(convar.StringValue, NumberStyles.None, CultureInfo.InvariantCulture, out var port)
-               && port is > 0 and <= 65535 ? port : null;
+               && port is > 0 and <= ServerAddress.MaxPort ? port : null;
     }
 
     public string GetMapName() => global::CounterStrikeSharp.API.Server.MapName;

@@ -1,3 +1,4 @@
+using FenteNia.Core.Config;
 using FenteNia.Core.Runtime.Game;
 
 namespace FenteNia.Adapter.CounterStrikeSharp.Game;
@@ -71,7 +72,7 @@ internal sealed class CssServerSnapshotReader : IGameStateReader
             MaxPlayers: maxPlayers,
             Players: players,
             Bots: bots,
-            Port: Read(() => _api.GetHostPort() is { } port && port is > 0 and <= 65535 ? port : (int?)null));
+            Port: Read(() => _api.GetHostPort() is { } port && port is > 0 and <= ServerAddress.MaxPort ? port : (int?)null));
         return new GameStatusSnapshot(server, list);
     }
 
@@ -80,7 +81,7 @@ internal sealed class CssServerSnapshotReader : IGameStateReader
     /// example, 6 humans, 2 bots and SourceTV give Players 8, Bots 2. Any exception drops all three
     /// results together, so a partial scan is never reported.
     /// </summary>
-    private (int? Players, int? Bots, List<GamePlayer>? Players_list) ScanClients(int slots, bool withPlayers)
+    private (int? Players, int? Bots, List<GamePlayer>? List) ScanClients(int slots, bool withPlayers)
     {
         try
         {

@@ -1,4 +1,5 @@
 using System.Globalization;
+using FenteNia.Core.Config;
 using FenteNia.Core.Runtime.Game;
 
 namespace FenteNia.Adapter.Plugify.Source2;
@@ -136,7 +137,7 @@ internal sealed class S2ServerSnapshotReader : IGameStateReader
         if (!int.TryParse(text,
                 NumberStyles.None,
                 CultureInfo.InvariantCulture,
-                out var port) || port <= 0 || port > 65_535)
+                out var port) || port <= 0 || port > ServerAddress.MaxPort)
         {
             return null;
         }

@@ -18,7 +18,7 @@ public static class CoreOptionsLoader
         // be looked up in the current working directory.
         ArgumentException.ThrowIfNullOrWhiteSpace(configDirectory);
 
-        var path = Path.Combine(configDirectory, "fentenia.jsonc");
+        var path = Path.Combine(configDirectory, CoreOptions.FileName);
 
         if (!File.Exists(path))
         {

@@ -33,7 +33,7 @@ internal static class ServerEndpointPolicy
 
         // A missing port, or one below 1000 such as 0, means no usable hostport yet. The caller
         // checks again later.
-        if (enginePort is not (>= 1000 and <= 65535))
+        if (enginePort is not (>= ServerAddress.MinPort and <= ServerAddress.MaxPort))
         {
             return null;
         }
