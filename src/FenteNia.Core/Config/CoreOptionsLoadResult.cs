@@ -2,7 +2,7 @@ namespace FenteNia.Core.Config;
 
 /// <summary>
 /// Результат загрузки <c>fentenia.jsonc</c>. Сервер стартует с любым исходом, кроме невалидного
-/// файла (спец. §2.4, §11.8): <see cref="CoreOptionsSource.Invalid"/> — отказ запуска с
+/// файла: <see cref="CoreOptionsSource.Invalid"/> — отказ запуска с
 /// перечнем ошибок.
 /// </summary>
 public sealed record CoreOptionsLoadResult(

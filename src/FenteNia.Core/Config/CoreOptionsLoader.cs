@@ -4,7 +4,7 @@ using System.Text.Json;
 namespace FenteNia.Core.Config;
 
 /// <summary>
-/// Загрузка <c>fentenia.jsonc</c> (спец. §2.4, принцип 10). Формат — JSONC:
+/// Загрузка <c>fentenia.jsonc</c>. Формат — JSONC:
 /// комментарии и завершающие запятые разрешены, невалидный файл = отказ запуска
 /// с точным указанием строки. Отсутствующий файл создаётся с настройками
 /// по умолчанию, и сервер стартует с ними.
@@ -122,7 +122,7 @@ public static class CoreOptionsLoader
     }
 
     /// <summary>
-    /// Шаблон нового <c>fentenia.jsonc</c> (спец. §2.4) — вид, который сервер создаёт при отсутствии
+    /// Шаблон нового <c>fentenia.jsonc</c> — вид, который сервер создаёт при отсутствии
     /// файла.
     /// </summary>
     public static string DefaultFileContent()

@@ -6,7 +6,7 @@ using System.Net.Sockets;
 namespace FenteNia.Core.Config;
 
 /// <summary>
-/// Публичный адрес сервера: IPv4 + UDP-порт (A2S, спец. §A0). Только IPv4.
+/// Публичный адрес сервера: IPv4 + UDP-порт (A2S). Только IPv4.
 /// </summary>
 public sealed record ServerAddress
 {

@@ -1,7 +1,7 @@
 namespace FenteNia.Core.Backend.Identity;
 
 /// <summary>
-/// Регистрация Core на бэке (§5.11, §6.1, §6.2): <c>ServerId</c>, Token-ключ —
+/// Регистрация Core на бэке: <c>ServerId</c>, Token-ключ —
 /// <b>секрет, который не логгируется и не покидает машину кроме Core↔back</b>, URL
 /// API-корня, момент регистрации и список привязанных Chat-ов (<c>ChatId</c>,
 /// человекочитаемый <c>alias</c>, актуальное имя, <c>platform</c>).
@@ -20,15 +20,15 @@ internal sealed record ServerIdentity(
 
 /// <summary>
 /// Кэшированный snapshot одного привязанного Chat-а — человекочитаемый alias,
-/// актуальное имя и платформа (§6.2). <see cref="ChatId"/> — ключ в таблице.
+/// актуальное имя и платформа. <see cref="ChatId"/> — ключ в таблице.
 /// </summary>
 internal sealed record ChatBinding(long ChatId, string Alias, string Name, string Platform);
 
 /// <summary>
-/// Снимок состояния в file-persisted форме (§5.11): регистрация этого Core
+/// Снимок состояния в file-persisted форме: регистрация этого Core
 /// (<see cref="Identity"/>, <c>null</c>, если Core не зарегистрирован) и
-/// fingerprint уже обменянного бэком одноразового токена регистрации (§6.1:
-/// переживает рестарт, не секрет — только его хэш).
+/// fingerprint уже обменянного бэком одноразового токена регистрации
+/// (переживает рестарт, не секрет — только его хэш).
 /// </summary>
 internal sealed record IdentityState(ServerIdentity? Identity, string? UsedRegistrationTokenSha256)
 {

@@ -29,19 +29,19 @@ internal enum IdentityLoadStatus
 
 /// <summary>
 /// SQLite-файл (<c>fentenia/fentenia.db</c> в data-директории пользователя), в котором Core
-/// хранит выданный бэком <c>ServerId</c>, Token-ключ (§6.1), URL API-корня и список
-/// привязанных Chat-ов (§6.2). И НИЧЕГО сверх этого — секретов никогда нет ни в коде,
-/// ни в репозитории; файл живёт у пользователя в AppData (§5.11, §6.1, §6.2).
+/// хранит выданный бэком <c>ServerId</c>, Token-ключ, URL API-корня и список
+/// привязанных Chat-ов. И НИЧЕГО сверх этого — секретов никогда нет ни в коде,
+/// ни в репозитории; файл живёт у пользователя в AppData.
 /// </summary>
 /// <remarks>
 /// <para>
-/// Схема файла (§5.11): таблица <c>server_identity</c> — одна запись (<c>id = 1</c>):
+/// Схема файла: таблица <c>server_identity</c> — одна запись (<c>id = 1</c>):
 /// <c>ServerId</c>, Token, URL API-корня и момент регистрации, единый <c>PRAGMA
 /// user_version</c> <see cref="SchemaVersion"/> и таблица <c>chats</c> — строка на
 /// каждый привязанный Chat: ChatId (ключ), человекочитаемый <c>alias</c>, актуальное имя
 /// Chat-а и <c>platform</c>. Служебная таблица <c>core_meta</c> — ключ-значение для
 /// прочего состояния Core: сейчас там живёт fingerprint уже обменянного токена
-/// регистрации (§6.1 — переживает рестарт Core, не секрет: хэш уже использованного
+/// регистрации (переживает рестарт Core, не секрет: хэш уже использованного
 /// токена).
 /// </para>
 /// <para>
@@ -58,20 +58,20 @@ internal enum IdentityLoadStatus
 /// </remarks>
 internal sealed class IdentityStore
 {
-    /// <summary>Имя подпапки внутри data-директории пользователя, куда ложится файл (§5.11).</summary>
+    /// <summary>Имя подпапки внутри data-директории пользователя, куда ложится файл.</summary>
     public const string DirectoryName = "fentenia";
 
     /// <summary>Имя файла идентичности (<c>fentenia/fentenia.db</c>).</summary>
     public const string FileName = "fentenia.db";
 
     /// <summary>
-    /// Версия схемы файла идентичности (§5.11). Файл с <c>user_version</c> 0 считается
+    /// Версия схемы файла идентичности. Файл с <c>user_version</c> 0 считается
     /// новым и получает схему; любая другая версия, кроме этой, —
     /// <see cref="IdentityLoadStatus.Corrupt"/>, а не разбор наугад.
     /// </summary>
     public const int SchemaVersion = 1;
 
-    /// <summary>Ключ <c>core_meta</c>-строки — хэш использованного токена регистрации (§6.1).</summary>
+    /// <summary>Ключ <c>core_meta</c>-строки — хэш использованного токена регистрации.</summary>
     private const string UsedTokenKey = "used_registration_token_sha256";
 
     /// <summary>
@@ -116,7 +116,7 @@ internal sealed class IdentityStore
     /// Полностью читает файл идентичности; <see cref="IdentityLoadStatus.Missing"/>
     /// возвращается и тогда, когда файла нет вовсе («нет файла идентичности = первый
     /// запуск»), и когда в нём нет записи идентичности. Битая запись, битый SQLite-файл
-    /// или неподдерживаемая версия схемы (§5.11) возвращаются как
+    /// или неподдерживаемая версия схемы возвращаются как
     /// <see cref="IdentityLoadStatus.Corrupt"/> вместе с человекочитаемым описанием.
     /// </summary>
     public IdentityLoadResult Load()

@@ -5,7 +5,7 @@ namespace FenteNia.Core.Backend.Identity;
 
 /// <summary>
 /// Хэш одноразового токена регистрации (SHA-256, hex в нижнем регистре) — единственное,
-/// что Core хранит про токен после его обмена с бэком (§6.1): fingerprint лежит в
+/// что Core хранит про токен после его обмена с бэком: fingerprint лежит в
 /// <c>core_meta</c>-строке файла идентичности.
 /// </summary>
 internal static class RegistrationTokenFingerprint

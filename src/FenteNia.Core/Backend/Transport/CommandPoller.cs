@@ -6,7 +6,7 @@ using FenteNia.Core.Common.Logging;
 namespace FenteNia.Core.Backend.Transport;
 
 /// <summary>
-/// The outbound command channel (BackendAPI.md §3): polls <c>GET /api/commands</c>,
+/// The outbound command channel: polls <c>GET /api/commands</c>,
 /// handles the returned commands in id order, acknowledges the handled ones and then
 /// waits out the interval before polling again.
 ///
@@ -71,10 +71,10 @@ internal sealed class CommandPoller
     /// </summary>
     private volatile string? _pollState;
 
-    /// <summary>Last state of the acknowledgement path – shown at Warn only when the path is broken (BackendAPI.md §3 logging policy).</summary>
+    /// <summary>Last state of the acknowledgement path – shown at Warn only when the path is broken.</summary>
     private string? _ackState;
 
-    /// <summary><see cref="DateTime.UtcNow"/> ticks of the last successful <c>GET /api/commands</c> (module_status.md — Last poll); <c>0</c> while no poll has succeeded yet.</summary>
+    /// <summary><see cref="DateTime.UtcNow"/> ticks of the last successful <c>GET /api/commands</c>; <c>0</c> while no poll has succeeded yet.</summary>
     private long _lastPollTicks;
 
     /// Set by <c>/fentenia_received</c> – the loop polls again without waiting out the interval.
@@ -98,7 +98,7 @@ internal sealed class CommandPoller
     /// <summary>Current poll state from the last cycle; <c>null</c> until the first poll – dashboard chip input only.</summary>
     public string? State => _pollState;
 
-    /// <summary>Time of the last successful <c>GET /api/commands</c> (module_status.md — Last poll); <c>null</c> while no poll has succeeded yet.</summary>
+    /// <summary>Time of the last successful <c>GET /api/commands</c>; <c>null</c> while no poll has succeeded yet.</summary>
     public DateTime? LastPollUtc
     {
         get
@@ -272,7 +272,7 @@ internal sealed class CommandPoller
                 _log.Error("Command polling stopped: backend rejected the server token (" + result.Detail + ")");
                 return (Stop: true, default, default);
 
-            default: // StatusOutcome.Postponed — nothing is acknowledged, the command comes back after redelivery.
+            default: // StatusOutcome.RetryLater — nothing is acknowledged, the command comes back after redelivery.
                 // The key is the negated id so a postponement is reported once on its own, even
                 // after the "Command received" line for the same id has used the positive key. For
                 // example, id 42 logs "received" under 42 and "postponed" under -42.
@@ -324,7 +324,7 @@ internal sealed class CommandPoller
 
             // Unlike a postponed status command, this neither breaks the batch nor changes the
             // next delay.
-            default: // CmdOutcome.Postponed — the backend cannot take the result; handled again after redelivery.
+            default: // CmdOutcome.RetryLater — the backend cannot take the result; handled again after redelivery.
                 ReportOnce(-command.Id, Level.Warn, $"Command id={command.Id}; type=cmd postponed: {result.Detail}");
                 break;
         }
@@ -418,7 +418,7 @@ internal sealed class CommandPoller
                 // a success resets it so the next failure warns again.
                 var state = ack.Outcome.ToString();
                 var message = $"Command acknowledgement failed ({ack.Describe()}) for id={string.Join(",", ids)}; will retry";
-                // Per condition, not per attempt: an acknowledgement outage is otherwise one Warn per cycle (BackendAPI.md §3).
+                // Per condition, not per attempt: an acknowledgement outage is otherwise one Warn per cycle.
                 if (state == _ackState)
                     _log.Debug(message);
                 else

@@ -43,7 +43,7 @@ internal sealed class CoreLog : ICoreLog
         => Write(RuntimeLogLevel.Error,
                  exception is null ? message : $"{message}{Environment.NewLine}{exception}");
 
-    /// <summary>Дожимает очередь файла (ограничено таймаутом выключения, спец. §11.4а).</summary>
+    /// <summary>Дожимает очередь файла (ограничено таймаутом выключения).</summary>
     public Task CloseAsync(TimeSpan timeout)
         => _file is null ? Task.CompletedTask : _file.CloseAsync(timeout);
 
