@@ -196,10 +196,7 @@ public static class CoreOptionsLoader
 
                 case "debug":
                     // Only JSON literals are accepted; 0, 1 and "true" are errors.
-                    bool on = value.ValueKind is JsonValueKind.True
-                                          or JsonValueKind.False;
-
-                    if (on)
+                    if (value.ValueKind is JsonValueKind.True or JsonValueKind.False)
                     {
                         result = result with { Debug = value.GetBoolean() };
                     }

@@ -22,11 +22,11 @@ public class FenteNiaPlugin : Plugin
     {
         try
         {
-            var source = new S2Runtime(this, S2SdkImportsFromFields());
+            var runtime = new S2Runtime(this, S2SdkImportsFromFields());
             // Taken before Start so the host and the update loop share one frame source. It is
             // cleared again if Start throws, so OnPluginUpdate then ticks nothing.
-            _frames = source.FrameSource;
-            _host.Start(source);
+            _frames = runtime.FrameSource;
+            _host.Start(runtime);
 
             Console.WriteLine($"[FenteNia] {FenteNiaVersion} started");
         }
