@@ -54,8 +54,6 @@ public sealed class FenteNiaHost
         _runtime = runtime;
 
         var load = CoreOptionsLoader.Load(runtime.Paths.Config);
-        foreach (var secret in load.Secrets)
-            _masker.Register(secret);
         _log = new CoreLog(runtime.Log, runtime.Paths.Logs, _masker, load.Options.Debug);
         _log.Info($"FenteNia starting on {runtime.Info.Name} {runtime.Info.Version}");
 

@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using FenteNia.Core.Backend;
 
 namespace FenteNia.Core.Backend.Api;
 
